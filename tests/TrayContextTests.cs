@@ -1,0 +1,106 @@
+/*
+ * One test a job of SvcTray, run as a user would: a TrayContext built from a services.json beside
+ * the test assembly, its private menu reached by reflection and clicked with PerformClick. They share
+ * that file and the registry, so they run in one class, one after another.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using SvcTray;
+using Xunit;
+
+public class TrayContextTests
+{
+	private static readonly string ConfigPath = Path.Combine(AppContext.BaseDirectory, "services.json");
+
+	private static TrayContext Tray(params ServiceConfig[]? services)
+	{
+		if (services == null)
+			File.Delete(ConfigPath);
+		else
+			File.WriteAllText(ConfigPath, JsonSerializer.Serialize(services));
+		return new TrayContext();
+	}
+
+	/// <summary>An "exe" service whose target is a shell script written beside the tests.</summary>
+	private static ServiceConfig Script(string name, string body)
+	{
+		string path = Path.Combine(AppContext.BaseDirectory, name + ".sh");
+		File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+		Process.Start("chmod", "+x " + path).WaitForExit();
+		return new ServiceConfig { type = "exe", target = path, name = name };
+	}
+
+	private static T Field<T>(TrayContext tray, string name) =>
+		(T)typeof(TrayContext).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+
+	private static List<string> Texts(TrayContext tray) =>
+		Field<ContextMenuStrip>(tray, "trayMenu").Items.Cast<ToolStripItem>().Select(i => i is ToolStripSeparator ? "-" : i.Text).ToList();
+
+	private static ToolStripMenuItem Item(TrayContext tray, string text) =>
+		Field<ContextMenuStrip>(tray, "trayMenu").Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+
+	[Fact]
+	public void Job1_MenuListsServicesInOrderThenFixedItems()
+	{
+		var fixedItems = new List<string> { "-", "查看输出" };
+		if (!TrayContext.IsRunAsAdmin())
+			fixedItems.Add("以管理员身份重启");
+		fixedItems.AddRange(new[] { "开机自启", "打开配置文件", "退出" });
+
+		var tray = Tray(Script("web", "exit"), Script("db", "exit"));
+		Assert.Equal(new[] { "web", "db" }.Concat(fixedItems), Texts(tray));
+
+		Assert.Equal(fixedItems, Texts(Tray(null)));
+	}
+
+	[Fact]
+	public void Job6_RestartAsAdminItemOnlyWhenNotAdmin()
+	{
+		Assert.Equal(Environment.UserName == "root", TrayContext.IsRunAsAdmin());
+		Assert.Equal(!TrayContext.IsRunAsAdmin(), Texts(Tray(null)).Contains("以管理员身份重启"));
+	}
+
+	[Fact]
+	public void Job7_AutoStartWritesAndDeletesRunValue()
+	{
+		const string runKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+		object? Value()
+		{
+			using var key = Registry.CurrentUser.OpenSubKey(runKey);
+			return key?.GetValue("ServiceTrayTool");
+		}
+		try
+		{
+			var tray = Tray(null);
+			Assert.False(Item(tray, "开机自启").Checked);
+			Item(tray, "开机自启").PerformClick();
+			Assert.Equal(Application.ExecutablePath, Value());
+			Assert.True(Item(Tray(null), "开机自启").Checked);
+
+			Item(tray, "开机自启").PerformClick();
+			Assert.Null(Value());
+		}
+		finally
+		{
+			using var key = Registry.CurrentUser.CreateSubKey(runKey);
+			key.DeleteValue("ServiceTrayTool", false);
+		}
+	}
+
+	[Fact]
+	public void Job8_OpenConfigWritesEmptyArrayWhenMissing()
+	{
+		var tray = Tray(null);
+		// Mono's shell-execute then refuses to hand the file on; that is the runtime's.
+		Record.Exception(() => Item(tray, "打开配置文件").PerformClick());
+		Assert.Equal("[]", File.ReadAllText(ConfigPath));
+		File.Delete(ConfigPath);
+	}
+}
