@@ -327,7 +327,7 @@ namespace SvcTray
 				var proc = new Process();
 				if (config.type == "cmd") {
 					proc.StartInfo.FileName = "pwsh.exe";
-					proc.StartInfo.Arguments = "-NoProfile -Command \"" + config.target;
+					proc.StartInfo.Arguments = "-NoProfile -Command \"" + config.target + "\"";
 					proc.StartInfo.CreateNoWindow = true;
 				} else {
 					proc.StartInfo.FileName = config.target;

@@ -9,7 +9,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using SvcTray;
@@ -46,6 +48,24 @@ public class TrayContextTests
 	private static ToolStripMenuItem Item(TrayContext tray, string text) =>
 		Field<ContextMenuStrip>(tray, "trayMenu").Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
 
+	private static bool WaitFor(Func<bool> condition, int seconds = 30)
+	{
+		var until = DateTime.Now.AddSeconds(seconds);
+		while (!condition() && DateTime.Now < until)
+		{
+			Application.DoEvents();
+			Thread.Sleep(50);
+		}
+		return condition();
+	}
+
+	/// <summary>Checks a service's item and returns its output buffer, which outlives its entry.</summary>
+	private static StringBuilder Start(TrayContext tray, string name)
+	{
+		Item(tray, name).PerformClick();
+		return Field<Dictionary<string, StringBuilder>>(tray, "processOutputs")[name];
+	}
+
 	[Fact]
 	public void Job1_MenuListsServicesInOrderThenFixedItems()
 	{
@@ -58,6 +78,51 @@ public class TrayContextTests
 		Assert.Equal(new[] { "web", "db" }.Concat(fixedItems), Texts(tray));
 
 		Assert.Equal(fixedItems, Texts(Tray(null)));
+	}
+
+	[Fact]
+	public void Job2_StartsCmdThroughPwshAndExeDirectly_BothStreamsReachTheBuffer()
+	{
+		var tray = Tray(
+			new ServiceConfig { type = "cmd", target = "Write-Output 'cmd out'; [Console]::Error.WriteLine('cmd err')", name = "cmd" },
+			Script("exe", "echo exe out; echo exe err >&2"));
+		var cmd = Start(tray, "cmd");
+		var exe = Start(tray, "exe");
+		Assert.True(WaitFor(() => cmd.ToString().Contains("cmd out") && cmd.ToString().Contains("cmd err")), cmd.ToString());
+		Assert.True(WaitFor(() => exe.ToString().Contains("exe out") && exe.ToString().Contains("exe err")), exe.ToString());
+	}
+
+	[Fact]
+	public void Job4_ServiceThatExitsIsUncheckedAndForgotten()
+	{
+		var tray = Tray(Script("once", "echo done"));
+		Start(tray, "once");
+		Assert.True(Item(tray, "once").Checked);
+		Assert.True(WaitFor(() => !Item(tray, "once").Checked));
+		Assert.Empty(Field<Dictionary<string, Process>>(tray, "runningProcesses"));
+		Assert.Empty(Field<Dictionary<string, StringBuilder>>(tray, "processOutputs"));
+	}
+
+	[Fact]
+	public void Job5_OutputWindowShowsRunningServicesOnly()
+	{
+		var tray = Tray(Script("runs", "echo still here; exec sleep 20"), Script("ends", "echo gone"));
+		Start(tray, "runs");
+		Start(tray, "ends");
+		Assert.True(WaitFor(() => !Item(tray, "ends").Checked));
+
+		Item(tray, "查看输出").PerformClick();
+		var form = Application.OpenForms.Cast<Form>().Single(f => f.Text == "运行输出");
+		var box = form.Controls.OfType<TextBox>().Single();
+		try
+		{
+			Assert.True(WaitFor(() => box.Text.Contains("===== runs =====" + Environment.NewLine + "still here")), box.Text);
+			Assert.DoesNotContain("ends", box.Text);
+		}
+		finally
+		{
+			form.Close();
+		}
 	}
 
 	[Fact]
