@@ -155,7 +155,8 @@ namespace SvcTray
 		private void OnExitClicked(object? sender, EventArgs e)
 		{
 			// Terminate all running processes before exiting (try graceful Ctrl+C, then kill)
-			foreach (var kvp in runningProcesses)
+			// A copy is walked, since each process's Exited handler removes its entry meanwhile.
+			foreach (var kvp in new Dictionary<string, Process>(runningProcesses))
 			{
 				try
 				{

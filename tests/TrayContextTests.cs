@@ -1,7 +1,7 @@
 /*
  * One test a job of SvcTray, run as a user would: a TrayContext built from a services.json beside
  * the test assembly, its private menu reached by reflection and clicked with PerformClick. They share
- * that file and the registry, so they run in one class, one after another.
+ * that file, the registry and the console stand-in, so they run in one class, one after another.
  */
 using System;
 using System.Collections.Generic;
@@ -59,6 +59,12 @@ public class TrayContextTests
 		return condition();
 	}
 
+	private static bool Alive(int pid)
+	{
+		try { return !File.ReadAllText($"/proc/{pid}/stat").Contains(") Z"); }
+		catch (IOException) { return false; }
+	}
+
 	/// <summary>Checks a service's item and returns its output buffer, which outlives its entry.</summary>
 	private static StringBuilder Start(TrayContext tray, string name)
 	{
@@ -90,6 +96,28 @@ public class TrayContextTests
 		var exe = Start(tray, "exe");
 		Assert.True(WaitFor(() => cmd.ToString().Contains("cmd out") && cmd.ToString().Contains("cmd err")), cmd.ToString());
 		Assert.True(WaitFor(() => exe.ToString().Contains("exe out") && exe.ToString().Contains("exe err")), exe.ToString());
+	}
+
+	[Fact]
+	public void Job3_UncheckEndsServiceAndChild_ByCtrlCOrElseByKill()
+	{
+		// The child prints its pid, then becomes a sleep. A trapped INT shows the Ctrl+C path.
+		var tray = Tray(
+			Script("polite", "trap 'echo interrupted; exit' INT\nsh -c 'echo $$; exec sleep 60'"),
+			Script("stubborn", "trap '' INT\nsh -c 'echo $$; exec sleep 60'"));
+		foreach (var name in new[] { "polite", "stubborn" })
+		{
+			var output = Start(tray, name);
+			var process = Field<Dictionary<string, Process>>(tray, "runningProcesses")[name];
+			Assert.True(WaitFor(() => output.Length > 0));
+			int child = int.Parse(output.ToString().Trim());
+
+			Item(tray, name).PerformClick();
+
+			Assert.True(WaitFor(() => process.HasExited && !Alive(child), 5));
+			Assert.False(Field<Dictionary<string, Process>>(tray, "runningProcesses").ContainsKey(name));
+			Assert.Equal(name == "polite", WaitFor(() => output.ToString().Contains("interrupted"), 2));
+		}
 	}
 
 	[Fact]
@@ -167,5 +195,19 @@ public class TrayContextTests
 		Record.Exception(() => Item(tray, "打开配置文件").PerformClick());
 		Assert.Equal("[]", File.ReadAllText(ConfigPath));
 		File.Delete(ConfigPath);
+	}
+
+	[Fact]
+	public void Job9_ExitEndsEveryServiceAndHidesIcon()
+	{
+		var tray = Tray(Script("one", "exec sleep 60"), Script("two", "sleep 60"));
+		Start(tray, "one");
+		Start(tray, "two");
+		var processes = Field<Dictionary<string, Process>>(tray, "runningProcesses").Values.ToList();
+
+		Item(tray, "退出").PerformClick();
+
+		Assert.True(WaitFor(() => processes.All(p => p.HasExited), 5));
+		Assert.False(Field<NotifyIcon>(tray, "trayIcon").Visible);
 	}
 }
