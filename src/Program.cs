@@ -155,7 +155,7 @@ namespace SvcTray
 		private void OnExitClicked(object? sender, EventArgs e)
 		{
 			// Terminate all running processes before exiting (try graceful Ctrl+C, then kill)
-			// A copy is walked, since each process's Exited handler removes its entry meanwhile.
+			// A copy is walked, since the Exited handlers remove entries from runningProcesses.
 			foreach (var kvp in new Dictionary<string, Process>(runningProcesses))
 			{
 				try
@@ -267,7 +267,7 @@ namespace SvcTray
 					sb.AppendLine($"===== {name} =====");
 					if (processOutputs.TryGetValue(name, out var output))
 					{
-						sb.Append(output);
+						lock (output) sb.Append(output);
 					}
 					sb.AppendLine();
 				}
@@ -285,7 +285,7 @@ namespace SvcTray
 					sb.AppendLine($"===== {name} =====");
 					if (processOutputs.TryGetValue(name, out var output))
 					{
-						sb.Append(output);
+						lock (output) sb.Append(output);
 					}
 					sb.AppendLine();
 				}
@@ -339,20 +339,22 @@ namespace SvcTray
 				proc.StartInfo.RedirectStandardOutput = true;
 				proc.StartInfo.RedirectStandardError = true;
 				var output = new StringBuilder();
+				// The two streams are read on pool threads, so the buffer is locked while in use.
 				proc.OutputDataReceived += (s, args) => {
-					if (args.Data != null) output.AppendLine(args.Data);
+					if (args.Data != null) lock (output) output.AppendLine(args.Data);
 				};
 				proc.ErrorDataReceived += (s, args) => {
-					if (args.Data != null) output.AppendLine(args.Data);
+					if (args.Data != null) lock (output) output.AppendLine(args.Data);
+				};
+				// Exited is raised only when EnableRaisingEvents is true, on a pool thread; the menu
+				// and the dictionaries belong to the UI thread, so the handler runs there.
+				proc.EnableRaisingEvents = true;
+				proc.Exited += (s, args) => {
+					trayMenu.BeginInvoke(new Action(() => OnProcessExited(config.name)));
 				};
 				proc.Start();
 				proc.BeginOutputReadLine();
 				proc.BeginErrorReadLine();
-				// Exited is raised only when EnableRaisingEvents is true.
-				proc.EnableRaisingEvents = true;
-				proc.Exited += (s, args) => {
-					OnProcessExited(config.name);
-				};
 				// Registration happens after Start, so a launch that throws leaves nothing
 				// recorded.
 				runningProcesses[config.name] = proc;
@@ -400,8 +402,8 @@ namespace SvcTray
 	}
 
 		/// <summary>
-		/// Called from each process's Exited handler. It unchecks the item so the next click starts
-		/// the service again, then drops its process and output entries.
+		/// Run on the UI thread for each process's Exited event. It unchecks the item so the next
+		/// click starts the service again, then drops its process and output entries.
 		/// </summary>
 		private void OnProcessExited(string serviceName)
 		{

@@ -96,6 +96,11 @@ public class TrayContextTests
 		var exe = Start(tray, "exe");
 		Assert.True(WaitFor(() => cmd.ToString().Contains("cmd out") && cmd.ToString().Contains("cmd err")), cmd.ToString());
 		Assert.True(WaitFor(() => exe.ToString().Contains("exe out") && exe.ToString().Contains("exe err")), exe.ToString());
+
+		// Both streams at once lose no line.
+		tray = Tray(Script("both", "seq 20000 & seq 20000 >&2; wait"));
+		var both = Start(tray, "both");
+		Assert.True(WaitFor(() => { lock (both) return both.ToString().Split('\n').Length == 40001; }, 10));
 	}
 
 	[Fact]
@@ -125,6 +130,10 @@ public class TrayContextTests
 	{
 		var tray = Tray(Script("once", "echo done"));
 		Start(tray, "once");
+		var process = Field<Dictionary<string, Process>>(tray, "runningProcesses")["once"];
+		// Its Exited handler leaves the item to the UI thread, which here runs in WaitFor.
+		Assert.True(SpinWait.SpinUntil(() => process.HasExited, 10000));
+		Thread.Sleep(500);
 		Assert.True(Item(tray, "once").Checked);
 		Assert.True(WaitFor(() => !Item(tray, "once").Checked));
 		Assert.Empty(Field<Dictionary<string, Process>>(tray, "runningProcesses"));
