@@ -352,7 +352,13 @@ namespace SvcTray
 				proc.Exited += (s, args) => {
 					trayMenu.BeginInvoke(new Action(() => OnProcessExited(config.name)));
 				};
-				proc.Start();
+				try {
+					proc.Start();
+				} catch {
+					// A target that can't be started leaves nothing running, so the item is unchecked.
+					item.Checked = false;
+					return;
+				}
 				proc.BeginOutputReadLine();
 				proc.BeginErrorReadLine();
 				// Registration happens after Start, so a launch that throws leaves nothing

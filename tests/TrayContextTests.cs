@@ -97,10 +97,12 @@ public class TrayContextTests
 		Assert.True(WaitFor(() => cmd.ToString().Contains("cmd out") && cmd.ToString().Contains("cmd err")), cmd.ToString());
 		Assert.True(WaitFor(() => exe.ToString().Contains("exe out") && exe.ToString().Contains("exe err")), exe.ToString());
 
-		// Both streams at once lose no line.
-		tray = Tray(Script("both", "seq 20000 & seq 20000 >&2; wait"));
+		// Both streams at once lose no line; a target that can't be started is unchecked again.
+		tray = Tray(Script("both", "seq 20000 & seq 20000 >&2; wait"), new ServiceConfig { target = "/nonexistent", name = "none" });
 		var both = Start(tray, "both");
 		Assert.True(WaitFor(() => { lock (both) return both.ToString().Split('\n').Length == 40001; }, 10));
+		Item(tray, "none").PerformClick();
+		Assert.False(Item(tray, "none").Checked);
 	}
 
 	[Fact]
