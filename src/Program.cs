@@ -181,7 +181,7 @@ namespace SvcTray
 
 		/// <summary>
 		/// Asks the shell to start a second copy through the "runas" verb, then exits this
-		/// instance; a declined prompt is swallowed by the catch.
+		/// instance; a declined prompt is swallowed by the catch, and this instance keeps running.
 		/// </summary>
 		private void OnRestartAsAdmin(object? sender, EventArgs e)
 		{
@@ -198,12 +198,12 @@ namespace SvcTray
 			try
 			{
 				Process.Start(psi);
+				Application.Exit();
 			}
 			catch
 			{
 				// ignore errors/cancel
 			}
-			Application.Exit();
 		}
 
 		private bool IsAutoStartEnabled()
@@ -374,6 +374,7 @@ namespace SvcTray
 					}
 					runningProcesses.Remove(config.name);
 					processOutputs.Remove(config.name);
+					proc.Dispose();
 				}
 			}
 		}

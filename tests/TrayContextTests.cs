@@ -115,13 +115,13 @@ public class TrayContextTests
 		foreach (var name in new[] { "polite", "stubborn" })
 		{
 			var output = Start(tray, name);
-			var process = Field<Dictionary<string, Process>>(tray, "runningProcesses")[name];
+			int pid = Field<Dictionary<string, Process>>(tray, "runningProcesses")[name].Id;
 			Assert.True(WaitFor(() => output.Length > 0));
 			int child = int.Parse(output.ToString().Trim());
 
 			Item(tray, name).PerformClick();
 
-			Assert.True(WaitFor(() => process.HasExited && !Alive(child), 5));
+			Assert.True(WaitFor(() => !Alive(pid) && !Alive(child), 5));
 			Assert.False(Field<Dictionary<string, Process>>(tray, "runningProcesses").ContainsKey(name));
 			Assert.Equal(name == "polite", WaitFor(() => output.ToString().Contains("interrupted"), 2));
 		}
