@@ -155,8 +155,7 @@ namespace SvcTray
 		private void OnExitClicked(object? sender, EventArgs e)
 		{
 			// Terminate all running processes before exiting (try graceful Ctrl+C, then kill)
-			// A copy is walked, since the Exited handlers remove entries from runningProcesses.
-			foreach (var kvp in new Dictionary<string, Process>(runningProcesses))
+			foreach (var kvp in runningProcesses)
 			{
 				try
 				{
