@@ -25,11 +25,16 @@ int FreeConsole(void)
 	return was != 0;
 }
 
-/* Sends sig to pid and every descendant, read from /proc/<pid>/task/<tid>/children. */
-static void signal_tree(int pid, int sig)
+/*
+ * Lists pid and every descendant from /proc/<pid>/task/<tid>/children, each parent before its
+ * children, into pids from index count on; returns the new count.
+ */
+static int list_tree(int pid, int *pids, int count, int size)
 {
 	char path[64];
 	snprintf(path, sizeof path, "/proc/%d/task", pid);
+	if (count < size)
+		pids[count++] = pid;
 	DIR *tasks = opendir(path);
 	struct dirent *task;
 	while (tasks && (task = readdir(tasks))) {
@@ -40,13 +45,13 @@ static void signal_tree(int pid, int sig)
 		FILE *children = fopen(children_path, "r");
 		int child;
 		while (children && fscanf(children, "%d", &child) == 1)
-			signal_tree(child, sig);
+			count = list_tree(child, pids, count, size);
 		if (children)
 			fclose(children);
 	}
 	if (tasks)
 		closedir(tasks);
-	kill(pid, sig);
+	return count;
 }
 
 /* Only CTRL_C_EVENT (0) to the whole console (group 0) is sent here. */
@@ -54,7 +59,12 @@ int GenerateConsoleCtrlEvent(unsigned int event, unsigned int group)
 {
 	if (!attached || event != 0 || group != 0)
 		return 0;
-	signal_tree(attached, SIGINT);
+	/* The whole console is listed before any of it is signalled, and parents are signalled
+	 * first, so a shell waiting on a child already holds its Ctrl+C when that child ends. */
+	int pids[4096];
+	int count = list_tree(attached, pids, 0, 4096);
+	for (int i = 0; i < count; i++)
+		kill(pids[i], SIGINT);
 	return 1;
 }
 
