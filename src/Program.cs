@@ -260,7 +260,7 @@ namespace SvcTray
 			// exited service's output vanishes from the window.
 			timer.Tick += (s, args) =>
 			{
-				var sb = new System.Text.StringBuilder();
+				var sb = new StringBuilder();
 				foreach (var name in runningProcesses.Keys)
 				{
 					sb.AppendLine($"===== {name} =====");
@@ -278,7 +278,7 @@ namespace SvcTray
 			form.Shown += (s, args) =>
 			{
 				// Initial update
-				var sb = new System.Text.StringBuilder();
+				var sb = new StringBuilder();
 				foreach (var name in runningProcesses.Keys)
 				{
 					sb.AppendLine($"===== {name} =====");
